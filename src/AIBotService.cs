@@ -3,6 +3,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Http;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
 using System;
 using System.Net.Http;
 using System.Text.Json;
@@ -22,11 +23,13 @@ public class BotConfiguration
     public string? ApiBaseUrl { get; set; }
     public string? ApiKey { get; set; }
     public string? Referrer { get; set; }
+    public string? BotApiBaseUrl { get; set; }
 }
 
 public class BotDbContext(DbContextOptions<BotDbContext> options) : DbContext(options)
 {
     public DbSet<UserChatMapping> UserChatMappings => Set<UserChatMapping>();
+    public DbSet<ChatMessage> ChatMessages => Set<ChatMessage>();
 
     protected override void OnModelCreating(ModelBuilder mb)
     {
@@ -36,6 +39,8 @@ public class BotDbContext(DbContextOptions<BotDbContext> options) : DbContext(op
         mb.Entity<UserChatMapping>().Property(e => e.CreatedAt).HasDefaultValueSql("now()");
         mb.Entity<UserChatMapping>().Property(e => e.LastInteraction).HasDefaultValueSql("now()");
         mb.Entity<UserChatMapping>().Property(e => e.MessageCount).HasDefaultValue(0);
+        mb.Entity<ChatMessage>().ToTable("chat_messages");
+        mb.Entity<ChatMessage>().Property(e => e.Timestamp).HasDefaultValueSql("now()");
     }
 }
 
@@ -48,8 +53,19 @@ public class UserChatMapping
     public int MessageCount { get; set; }
 }
 
-public partial class AIBotService(ITelegramBotClient botClient, ILogger<AIBotService> logger, BotDbContext db) : BackgroundService
+public class ChatMessage
 {
+    public int Id { get; set; }
+    public string ChatId { get; set; } = default!;
+    public string Message { get; set; } = default!;
+    public string Role { get; set; } = default!;
+    public DateTime? Timestamp { get; set; }
+}
+
+public partial class AIBotService(ITelegramBotClient botClient, ILogger<AIBotService> logger, BotDbContext db, IHttpClientFactory httpClientFactory, IOptions<BotConfiguration> options) : BackgroundService
+{
+    const string Model = "gemini-2.5-flash";
+
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
         // Receive all update types
@@ -95,6 +111,38 @@ public partial class AIBotService(ITelegramBotClient botClient, ILogger<AIBotSer
             return chatId;
     }
 
+    async Task<string> GetAIResponseAsync(string chatId, string messageText, CancellationToken ct)
+    {
+        var messages = await db.ChatMessages.AsNoTracking()
+            .Where(m => m.ChatId == chatId)
+            .OrderBy(m => m.Id)
+            .Select(m => new { role = m.Role, content = m.Message })
+            .ToListAsync(ct);
+        messages.Add(new { role = "user", content = messageText });
+
+        var client = httpClientFactory.CreateClient("openai");
+        using var request = new HttpRequestMessage(HttpMethod.Post, client.BaseAddress!.AbsoluteUri.TrimEnd('/') + "/chat/completions")
+        {
+            Content = new StringContent(JsonSerializer.Serialize(new { model = Model, messages }), System.Text.Encoding.UTF8, "application/json")
+        };
+        var config = options.Value;
+        if (!string.IsNullOrWhiteSpace(config.ApiKey)) request.Headers.Authorization = new("Bearer", config.ApiKey);
+        if (!string.IsNullOrWhiteSpace(config.Referrer)) request.Headers.Referrer = new Uri(config.Referrer);
+
+        using var response = await client.SendAsync(request, ct);
+        response.EnsureSuccessStatusCode();
+        using var json = JsonDocument.Parse(await response.Content.ReadAsStringAsync(ct));
+        var answer = json.RootElement.GetProperty("choices")[0].GetProperty("message").GetProperty("content").GetString()!;
+
+        db.ChatMessages.Add(new ChatMessage { ChatId = chatId, Role = "user", Message = messageText });
+        db.ChatMessages.Add(new ChatMessage { ChatId = chatId, Role = "assistant", Message = answer });
+        await db.SaveChangesAsync(ct);
+        await db.UserChatMappings.Where(m => m.ChatId == chatId).ExecuteUpdateAsync(s => s
+            .SetProperty(m => m.MessageCount, m => m.MessageCount + 1)
+            .SetProperty(m => m.LastInteraction, DateTime.UtcNow), ct);
+        return answer;
+    }
+
     async Task<UserChatMapping?> GetMappingAsync(long telegramUserId, CancellationToken ct)
     {
         return await db.UserChatMappings.AsNoTracking().FirstOrDefaultAsync(m => m.TelegramUserId == telegramUserId, ct);
@@ -106,6 +154,7 @@ public partial class AIBotService(ITelegramBotClient botClient, ILogger<AIBotSer
         try
         {
             await db.Database.ExecuteSqlRawAsync("CREATE TABLE IF NOT EXISTS \"UserChatMappings\" (\"TelegramUserId\" BIGINT PRIMARY KEY, \"ChatId\" TEXT NOT NULL, \"CreatedAt\" timestamptz DEFAULT now(), \"LastInteraction\" timestamptz DEFAULT now(), \"MessageCount\" INT DEFAULT 0);");
+            await db.Database.ExecuteSqlRawAsync("CREATE TABLE IF NOT EXISTS chat_messages (\"Id\" INT GENERATED BY DEFAULT AS IDENTITY PRIMARY KEY, \"ChatId\" TEXT NOT NULL, \"Message\" TEXT NOT NULL, \"Role\" TEXT NOT NULL, \"Timestamp\" timestamptz DEFAULT now());");
         }
         catch (Exception ex)
         {

@@ -45,7 +45,7 @@ internal class Program
                       ?? sp.GetRequiredService<IConfiguration>()["BotConfiguration:BotToken"] 
                       ?? sp.GetRequiredService<IConfiguration>()["BOT_API_KEY"];
             if (string.IsNullOrWhiteSpace(token)) throw new InvalidOperationException("Bot token not configured. Set BotConfiguration:BotToken in appsettings or BOT_API_KEY environment variable.");
-            return new TelegramBotClient(token);
+            return new TelegramBotClient(new TelegramBotClientOptions(token, cfgOpt?.BotApiBaseUrl));
         });
 
         builder.Services.AddHostedService<AIBotService>();
