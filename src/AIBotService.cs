@@ -62,7 +62,7 @@ public class ChatMessage
     public DateTime? Timestamp { get; set; }
 }
 
-public partial class AIBotService(ITelegramBotClient botClient, ILogger<AIBotService> logger, BotDbContext db, IHttpClientFactory httpClientFactory, IOptions<BotConfiguration> options) : BackgroundService
+public partial class AIBotService(ITelegramBotClient botClient, ILogger<AIBotService> logger, IServiceScopeFactory scopeFactory, IHttpClientFactory httpClientFactory, IOptions<BotConfiguration> options) : BackgroundService
 {
     const string Model = "gemini-2.5-flash";
 
@@ -92,7 +92,7 @@ public partial class AIBotService(ITelegramBotClient botClient, ILogger<AIBotSer
         catch (TaskCanceledException) { /* graceful shutdown */ }
     }
 
-    async Task<string> GetOrCreateChatIdForUserAsync(long telegramUserId, CancellationToken ct)
+    async Task<string> GetOrCreateChatIdForUserAsync(BotDbContext db, long telegramUserId, CancellationToken ct)
     {
             var existing = await db.UserChatMappings.AsNoTracking().FirstOrDefaultAsync(m => m.TelegramUserId == telegramUserId, ct);
             if (existing != null) return existing.ChatId;
@@ -111,7 +111,7 @@ public partial class AIBotService(ITelegramBotClient botClient, ILogger<AIBotSer
             return chatId;
     }
 
-    async Task<string> GetAIResponseAsync(string chatId, string messageText, CancellationToken ct)
+    async Task<string> GetAIResponseAsync(BotDbContext db, string chatId, string messageText, CancellationToken ct)
     {
         var messages = await db.ChatMessages.AsNoTracking()
             .Where(m => m.ChatId == chatId)
@@ -143,13 +143,16 @@ public partial class AIBotService(ITelegramBotClient botClient, ILogger<AIBotSer
         return answer;
     }
 
-    async Task<UserChatMapping?> GetMappingAsync(long telegramUserId, CancellationToken ct)
+    async Task<UserChatMapping?> GetMappingAsync(BotDbContext db, long telegramUserId, CancellationToken ct)
     {
         return await db.UserChatMappings.AsNoTracking().FirstOrDefaultAsync(m => m.TelegramUserId == telegramUserId, ct);
     }
 
     async Task HandleUpdateAsync(ITelegramBotClient _, Update update, CancellationToken ct)
     {
+        // One database context for each update, as the hosted service outlives them
+        using var scope = scopeFactory.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<BotDbContext>();
         // Ensure mappings table exists
         try
         {
@@ -169,16 +172,24 @@ public partial class AIBotService(ITelegramBotClient botClient, ILogger<AIBotSer
                 logger.LogInformation($"Received message from {chatId} (user {telegramUserId}): {messageText}");
 
                 // Ensure mapping exists for this user and get its persistent chat id
-                var mappedChatId = await GetOrCreateChatIdForUserAsync(telegramUserId, ct);
+                var mappedChatId = await GetOrCreateChatIdForUserAsync(db, telegramUserId, ct);
 
-                var response = await GetAIResponseAsync(mappedChatId, messageText, ct);
+                var response = await GetAIResponseAsync(db, mappedChatId, messageText, ct);
 
-                await botClient.SendMessage(
-                    chatId: chatId,
-                    text: response,
-                    cancellationToken: ct,
-                    replyParameters: new ReplyParameters { MessageId = update.Message.MessageId, AllowSendingWithoutReply = true }
-                );
+                // Telegram takes at most 4096 characters a message: a longer answer goes in parts, a pair of surrogates kept whole
+                var start = 0;
+                do
+                {
+                    var length = Math.Min(4096, response.Length - start);
+                    if (length < response.Length - start && char.IsHighSurrogate(response[start + length - 1])) length--;
+                    await botClient.SendMessage(
+                        chatId: chatId,
+                        text: response.Substring(start, length),
+                        cancellationToken: ct,
+                        replyParameters: new ReplyParameters { MessageId = update.Message.MessageId, AllowSendingWithoutReply = true }
+                    );
+                    start += length;
+                } while (start < response.Length);
             }
         }
         catch (Exception ex)

@@ -1,5 +1,6 @@
 // Stand-in for the two outside servers that the bot calls, so that it runs and is tested on this machine:
 // Telegram's Bot API (getUpdates, sendMessage) and an OpenAI-compatible chat API (chat/completions).
+// Like Telegram, sendMessage refuses a text over 4096 characters.
 // Each line typed on standard input arrives as a text message from one user in a private chat.
 // The chat API is no language model: it quotes the last user message with the number of messages it was sent.
 using System.Text.Json.Nodes;
@@ -62,6 +63,8 @@ app.MapPost("/bot{token}/sendMessage", async (HttpRequest request) =>
 {
     var body = (await request.ReadFromJsonAsync<JsonObject>())!;
     var replyTo = body["reply_parameters"]?["message_id"];
+    if (((string?)body["text"])?.Length > 4096)
+        return Results.Json(new JsonObject { ["ok"] = false, ["error_code"] = 400, ["description"] = "Bad Request: message is too long" }, statusCode: 400);
     Console.WriteLine($"sendMessage to chat {body["chat_id"]} replying to {replyTo}: {body["text"]}");
     return Ok(new JsonObject
     {

@@ -41,6 +41,13 @@ public class BotTests
         }
         Assert.Equal(["user: hello", "assistant: You said: hello (1 messages in the conversation)",
             "user: and again", "assistant: You said: and again (3 messages in the conversation)"], stored);
+
+        // An answer over Telegram's 4096 characters a message arrives in two parts
+        var longLine = new string('x', 4096);
+        stub.Type(longLine);
+        var prefix = $"replying to {stub.WaitFor("message ").Split(' ')[1]}: ";
+        string Part() { var line = stub.WaitFor("sendMessage"); return line[(line.IndexOf(prefix) + prefix.Length)..]; }
+        Assert.Equal($"You said: {longLine} (5 messages in the conversation)", Part() + Part());
     }
 
     [Fact]
@@ -99,7 +106,8 @@ public class BotTests
     static Running StartBot(string botApiUrl, string chatApiUrl)
     {
         var bot = new Running("src", "HoosheEmam.dll", $"--BotConfiguration:BotToken=123456:TEST --BotConfiguration:BotApiBaseUrl={botApiUrl} " +
-            $"--BotConfiguration:ApiBaseUrl={chatApiUrl} --BotConfiguration:ApiKey=test-key --BotConfiguration:Referrer=https://example.org/");
+            $"--BotConfiguration:ApiBaseUrl={chatApiUrl} --BotConfiguration:ApiKey=test-key --BotConfiguration:Referrer=https://example.org/" +
+            " --environment Development"); // where the host checks the services' lifetimes
         bot.WaitFor("Bot started");
         return bot;
     }
